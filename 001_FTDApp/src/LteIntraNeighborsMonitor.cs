@@ -1,0 +1,108 @@
+using System;
+using System.Threading.Tasks;
+using Lumia.TracingLib;
+using MMO.FTD;
+
+namespace FTDApp
+{
+    /// <summary>
+    /// Fetches the LteIntraNeighbors data through the shared test runtime and records the outcome
+    /// in DataMonitorStatus.
+    /// </summary>
+    class LteIntraNeighborsMonitor : MonitoringBase
+    {
+        public LteIntraNeighborsMonitor()
+        {
+            Tracer.Enter("LteIntraNeighborsMonitor()");
+
+            this.itemId = "LteIntraNeighbors";
+
+            Tracer.Exit("LteIntraNeighborsMonitor()");
+        }
+
+        /// <summary>
+        /// Returns false when the runtime is busy, InitAsync fails, the request fails or anything
+        /// throws.
+        /// </summary>
+        public async override Task<bool> UpdateMonitoringDataAsync()
+        {
+            Tracer.Enter("LteIntraNeighborsMonitor: UpdateMonitoringDataAsync()");
+
+            var result = true;
+
+                // The busy flag serialises runtime use across monitors; a monitor that finds it
+                // set returns false at once instead of waiting.
+                if (!FTD_BUSY)
+                {
+                    // set the busy flag.
+                    FTD_BUSY = true;
+
+                    try
+                    {
+                        var dataServiceClient = NetworkDataServiceClient.InstanceInit();
+                        if (dataServiceClient != null)
+                        {
+                            // The runtime is prepared before every request; if this fails, result
+                            // is already false and no request is made.
+                            result = await InitAsync();
+                            if (result)
+                            {
+                                try
+                                {
+                                    result = await dataServiceClient.GetLteIntraNeighborsAsync();
+
+                                    if (result)
+                                    {
+                                        Tracer.Print("LteIntraNeighborsMonitor: UpdateMonitoringData() -- GetLteIntraNeighborsAsync succeeded");
+                                        this.DataMonitorStatus = FtdFailReason.NoFailure;
+                                    }
+                                    else
+                                    {
+                                        Tracer.Print("LteIntraNeighborsMonitor: UpdateMonitoringData() -- GetLteIntraNeighborsAsync failed");
+                                        // A plain false return carries its reason in the runtime,
+                                        // so it is read straight after the failed call.
+                                        this.DataMonitorStatus = GetLastRuntimeFailReason();
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    Tracer.Print("LteIntraNeighborsMonitor: UpdateMonitoringDataAsync() -- Exception happened when calling GetLteIntraNeighborsAsync");
+                                    Tracer.Error(ex);
+
+                                    // Exception indicates a failure in runtime, we got to flag it.
+                                    this.DataMonitorStatus = FtdFailReason.RuntimeError;
+                                    result = false;
+                                }
+                            }
+                            else
+                            {
+                                Tracer.Print("LteIntraNeighborsMonitor: UpdateMonitoringDataAsync() -- InitAsync() failed");
+                            }
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        // Both catches take every exception, so the busy flag is always cleared
+                        // below; a throw escaping here would leave every monitor refusing to run.
+                        Tracer.Print("LteIntraNeighborsMonitor: UpdateMonitoringDataAsync() -- Exception happened");
+                        Tracer.Error(e);
+                        result = false;
+                    }
+
+
+                    // clear the busy flag.
+                    FTD_BUSY = false;
+                }
+                else
+                {
+                    // DataMonitorStatus keeps its previous value on this path.
+                    Tracer.Print("LteIntraNeighborsMonitor: FTD runtime is busy.");
+                    result = false;
+                }
+
+            Tracer.Exit("LteIntraNeighborsMonitor: UpdateMonitoringDataAsync()");
+
+            return result;
+        }
+    }
+}
