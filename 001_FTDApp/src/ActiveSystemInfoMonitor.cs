@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization.Json; 
 using System.Threading.Tasks;
-using Windows.Networking.Connectivity;
 using Lumia.TracingLib;
 using MMO.FTD;
 

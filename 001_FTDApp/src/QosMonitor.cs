@@ -1,8 +1,7 @@
 using System;
 using System.Threading.Tasks;
-using Windows.UI.Xaml.Controls;
 
-using ZALREVIK.FTD;
+using MMO.FTD;
 using Lumia.TracingLib;
 
 namespace FTDApp

@@ -1,10 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using MMO.FTD;
-using MMO.FTD.ServiceHelpers.Common;
-using MMO.FTD.ServiceHelpers.Monitors;
-using Windows.Storage.Streams;
-using Windows.ApplicationModel;
 using Windows.Storage;
 
 

@@ -1,7 +1,5 @@
 using MMO.FTD;
 using System;
-using Windows.UI.Xaml.Media;
-using Windows.UI.Xaml.Data;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using System.ComponentModel;

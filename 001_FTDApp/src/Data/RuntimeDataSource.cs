@@ -1,8 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using FTDApp.Common;
-using Windows.UI.Xaml;
 using Windows.Storage;
 using MMO.FTD;
 using Lumia.TracingLib;
