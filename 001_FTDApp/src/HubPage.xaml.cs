@@ -166,8 +166,8 @@ namespace FTDApp
             // by passing required information as a navigation parameter
             var itemId = ((FtdAppDataItem)e.ClickedItem).UniqueId;
             // Ids are matched exactly and case-sensitively. "General", "BandLocking" and "About"
-            // all open SettingsPage with the id as the parameter, and "Uiccdata" opens UiccPage.
-            // Any other id, including ones not listed here, opens ItemPage.
+            // all open SettingsPage with the id as the parameter, "Uiccdata" opens UiccPage and
+            // "Test" opens TestPage. Any other id, including ones not listed here, opens ItemPage.
             if (itemId == "Uiccdata")
             {
                 if (!Frame.Navigate(typeof(UiccPage), itemId))
@@ -208,7 +208,7 @@ namespace FTDApp
             }
             else
             {
-                if (!Frame.Navigate(typeof(ItemPage), itemId))
+                if (!Frame.Navigate(itemId == "Test" ? typeof(TestPage) : typeof(ItemPage), itemId))
                 {
                     var resourceLoader = ResourceLoader.GetForCurrentView("Resources");
                     Tracer.CriticalPrint(resourceLoader.GetString("NavigationFailedExceptionMessage"));

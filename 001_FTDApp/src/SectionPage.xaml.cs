@@ -112,7 +112,7 @@ namespace FTDApp
             String sectionName = ((FtdAppDataItem)e.ClickedItem).UniqueId; // Unique Id stores section Name;
             // Case-sensitive match on UniqueId. "Uiccdata" opens the SIM-card page. "General",
             // "BandLocking" and "About" all open SettingsPage, which gets the name to pick its
-            // section. Any other id opens ItemPage.
+            // section. "Test" opens TestPage. Any other id opens ItemPage.
             if (sectionName == "Uiccdata")
             {
                 if (!Frame.Navigate(typeof(UiccPage), sectionName))
@@ -149,7 +149,7 @@ namespace FTDApp
             }
             else
             {
-                if (!Frame.Navigate(typeof(ItemPage), sectionName))
+                if (!Frame.Navigate(sectionName == "Test" ? typeof(TestPage) : typeof(ItemPage), sectionName))
                 {
                     var resourceLoader = ResourceLoader.GetForCurrentView("Resources");
                     throw new Exception(resourceLoader.GetString("NavigationFailedExceptionMessage"));

@@ -503,6 +503,12 @@ namespace FTDApp
             if (initSucceeded == true)
             {
                 CreateBandViewList();
+                // The bands the list marks selected start selected, so Set keeps them unless they
+                // are cleared.
+                foreach (BandViewItem band in ((FtdAppDataItem)DefaultViewModel["Item"]).Bands.Where(band => band.Selected))
+                {
+                    bandSelectionListView.SelectedItems.Add(band);
+                }
                 GetFTDVersionInfoAsync();
             }
             Tracer.Exit("SettingsPage.OnNavigatedTo()");
@@ -955,6 +961,26 @@ namespace FTDApp
                 Tracer.Error(ex);
             }
             Tracer.Exit("SettingsPage.setDefaultBandMask_Click()");
+        }
+
+        /// <summary>
+        /// Sets the chosen period, in seconds, on every item, so that each item's page polls at it.
+        /// </summary>
+        async private void pollingFrequencyComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            Tracer.Enter("SettingsPage.pollingFrequencyComboBox_SelectionChanged()");
+            if (pollingFrequencyComboBox.SelectedItem != null)
+            {
+                int period = (int)pollingFrequencyComboBox.SelectedItem;
+                foreach (FtdAppDataGroup group in await FtdAppDataSource.GetGroupsAsync())
+                {
+                    foreach (FtdAppDataItem item in group.Items)
+                    {
+                        item.PollingPeriod = period;
+                    }
+                }
+            }
+            Tracer.Exit("SettingsPage.pollingFrequencyComboBox_SelectionChanged()");
         }
 
         /// <summary>

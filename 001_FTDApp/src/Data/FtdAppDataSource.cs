@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -15,8 +16,12 @@ namespace FTDApp.Data
     /// One entry of the app's menu: a reading, a settings view or the test page, chosen by UniqueId.
     /// </summary>
     [DataContract]
-    public class FtdAppDataItem
+    public class FtdAppDataItem : INotifyPropertyChanged
     {
+        private RuntimeDataSource runtimeData;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
         [DataMember]
         public string UniqueId { get; set; }
 
@@ -39,7 +44,22 @@ namespace FTDApp.Data
         /// </summary>
         public ObservableCollection<BandViewItem> Bands { get; private set; }
 
-        public RuntimeDataSource RuntimeData { get; set; }
+        /// <summary>
+        /// Set by the pages once the data source has started; notifies, since the settings page
+        /// binds through it.
+        /// </summary>
+        public RuntimeDataSource RuntimeData
+        {
+            get { return this.runtimeData; }
+            set
+            {
+                this.runtimeData = value;
+                if (PropertyChanged != null)
+                {
+                    PropertyChanged(this, new PropertyChangedEventArgs("RuntimeData"));
+                }
+            }
+        }
 
         public FtdAppDataItem()
         {
