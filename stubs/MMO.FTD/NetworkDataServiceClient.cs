@@ -63,7 +63,6 @@ namespace MMO.FTD
 
                 change(modem);
                 File.WriteAllText(Environment.GetEnvironmentVariable(ModemFileVariable), JsonSerializer.Serialize(modem, jsonOptions));
-                lastFailure = FtdFailReason.FTD_OK;
                 return true;
             }
         }
@@ -77,9 +76,9 @@ namespace MMO.FTD
 
             T? found = modem == null ? null : read(modem);
             value = found.GetValueOrDefault();
-            if (modem != null)
+            if (modem != null && !found.HasValue)
             {
-                lastFailure = found.HasValue ? FtdFailReason.FTD_OK : FtdFailReason.FTD_NO_DATA;
+                lastFailure = FtdFailReason.FTD_NO_DATA;
             }
             return found.HasValue;
         }
@@ -98,10 +97,6 @@ namespace MMO.FTD
                 lastFailure = FtdFailReason.FTD_NO_DATA;
                 rows = null;
             }
-            else if (modem != null)
-            {
-                lastFailure = FtdFailReason.FTD_OK;
-            }
 
             networkInfoItems = rows ?? new List<FtdViewItem>();
             return Task.FromResult(rows != null);
@@ -111,10 +106,6 @@ namespace MMO.FTD
         {
             Modem modem = Load();
             rpcInitialized = modem != null;
-            if (rpcInitialized)
-            {
-                lastFailure = FtdFailReason.FTD_OK;
-            }
             return Task.FromResult(rpcInitialized);
         }
 
@@ -135,6 +126,10 @@ namespace MMO.FTD
             return Task.FromResult(true);
         }
 
+        /// <summary>
+        /// The failure of the latest call that failed; FTD_OK while none has. A later success
+        /// leaves it, since callers ask only after a call failed.
+        /// </summary>
         public FtdFailReason GetLastFtdFailure()
         {
             return lastFailure;
@@ -180,7 +175,10 @@ namespace MMO.FTD
             }
 
             bool known = modem.TestCases != null && modem.TestCases.Contains(testCase);
-            lastFailure = known ? FtdFailReason.FTD_OK : FtdFailReason.FAIL;
+            if (!known)
+            {
+                lastFailure = FtdFailReason.FAIL;
+            }
             return known;
         }
 
