@@ -1,7 +1,13 @@
-// Stand-in for the phone OS's Windows.Storage.ApplicationData: only LocalSettings.Values, which the
-// apps call, kept in memory for the life of the process.
+// Stand-in for the phone OS's Windows.Storage: ApplicationData (LocalSettings.Values, kept in memory
+// for the life of the process, and LocalFolder, a folder under the temp folder), StorageFolder and
+// StorageFile, handing on to .NET's files. Only the members the apps call.
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using Windows.Storage.Streams;
 
 namespace Windows.Storage
 {
@@ -9,6 +15,7 @@ namespace Windows.Storage
     {
         private static readonly ApplicationData current = new ApplicationData();
         private readonly ApplicationDataContainer localSettings = new ApplicationDataContainer();
+        private readonly StorageFolder localFolder = new StorageFolder(Path.Combine(Path.GetTempPath(), "LocalState-" + Process.GetCurrentProcess().ProcessName));
 
         public static ApplicationData Current
         {
@@ -19,6 +26,11 @@ namespace Windows.Storage
         {
             get { return localSettings; }
         }
+
+        public StorageFolder LocalFolder
+        {
+            get { return localFolder; }
+        }
     }
 
     public sealed class ApplicationDataContainer
@@ -28,6 +40,85 @@ namespace Windows.Storage
         public IDictionary<string, object> Values
         {
             get { return values; }
+        }
+    }
+}
+
+namespace Windows.Storage
+{
+    public enum CreationCollisionOption
+    {
+        GenerateUniqueName = 0,
+        ReplaceExisting = 1,
+        FailIfExists = 2,
+        OpenIfExists = 3
+    }
+
+    public enum FileAccessMode
+    {
+        Read = 0,
+        ReadWrite = 1
+    }
+
+    public sealed class StorageFolder
+    {
+        internal StorageFolder(string path)
+        {
+            Path = path;
+        }
+
+        public string Path { get; private set; }
+
+        /// <summary>
+        /// Only ReplaceExisting is handled: the file is created empty.
+        /// </summary>
+        public Task<StorageFile> CreateFileAsync(string desiredName, CreationCollisionOption options)
+        {
+            Directory.CreateDirectory(Path);
+            string path = System.IO.Path.Combine(Path, desiredName);
+            File.WriteAllBytes(path, new byte[0]);
+            return Task.FromResult(new StorageFile(path));
+        }
+    }
+
+    public sealed class StorageFile
+    {
+        internal StorageFile(string path)
+        {
+            Path = path;
+        }
+
+        public string Path { get; private set; }
+
+        public string Name
+        {
+            get { return System.IO.Path.GetFileName(Path); }
+        }
+
+        public Task<IRandomAccessStream> OpenAsync(FileAccessMode accessMode)
+        {
+            return Task.FromResult<IRandomAccessStream>(new FileRandomAccessStream(Path));
+        }
+
+        private sealed class FileRandomAccessStream : IRandomAccessStream
+        {
+            private readonly string path;
+
+            public FileRandomAccessStream(string path)
+            {
+                this.path = path;
+            }
+
+            public IOutputStream GetOutputStreamAt(ulong position)
+            {
+                FileStream file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
+                file.Position = (long)position;
+                return new DotNetOutputStream(file);
+            }
+
+            public void Dispose()
+            {
+            }
         }
     }
 }
