@@ -95,6 +95,11 @@ namespace TouchTestApp
                 _Z.Stroke = new SolidColorBrush(FingerVisualization.VisualizationColor);
                 _Tip.StrokeThickness = 2;
                 _Tip.Stroke = _TipNoTouchBrush;
+                // The tip is placed by its transform from the panel's top left corner.
+                _Tip.Width = TipDiameter;
+                _Tip.Height = TipDiameter;
+                _Tip.HorizontalAlignment = HorizontalAlignment.Left;
+                _Tip.VerticalAlignment = VerticalAlignment.Top;
                 // Centers the origin so a transform on the tip scales or rotates it around its
                 // middle.
                 _Tip.RenderTransformOrigin = new Point(0.5, 0.5);
@@ -201,6 +206,9 @@ namespace TouchTestApp
                     // The z line grows upward at 0.2 px per unit: z 100 gives a 20 px line above
                     // the tip.
                     _Z.Y2 = y - (0.2 * z);
+
+                    ((CompositeTransform)_Tip.RenderTransform).TranslateX = x - TipDiameter / 2;
+                    ((CompositeTransform)_Tip.RenderTransform).TranslateY = y - TipDiameter / 2;
                 }
 
                 // Trails are recorded even when the crosshair is turned off.
@@ -294,7 +302,7 @@ namespace TouchTestApp
                 // Update screen.
                 if (App.ShowFingerLegend)
                 {
-                    this._Legend.Text = "32";
+                    this._Legend.Text = this.id_.ToString();
                 }
                 else
                 {
@@ -398,6 +406,10 @@ namespace TouchTestApp
         };
 
         private static double m_appScaleFactor = 2.25;
+        /// <summary>
+        /// Size of the circle drawn on each contact, in view pixels.
+        /// </summary>
+        private const int TipDiameter = 40;
         private Windows.UI.Xaml.Controls.Panel m_parent;
         public int MaxFingerCount { get; set; }
         public bool ShowLegend { get; set; }
