@@ -505,7 +505,7 @@ namespace FTDApp
                 CreateBandViewList();
                 // The bands the list marks selected start selected, so Set keeps them unless they
                 // are cleared.
-                foreach (BandViewItem band in ((FtdAppDataItem)DefaultViewModel["Item"]).Bands.Where(band => band.Selected))
+                foreach (BandViewItem band in ((FtdAppDataItem)DefaultViewModel["Item"]).Bands.Where(listed => listed.Selected))
                 {
                     bandSelectionListView.SelectedItems.Add(band);
                 }
