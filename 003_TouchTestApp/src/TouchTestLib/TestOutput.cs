@@ -166,12 +166,31 @@ namespace TouchTestLib
         }
 
         /// <summary>
-        /// Writes once the write before it has ended. A failed write, such as one to a closed
-        /// connection, drops that record only.
+        /// Writes once the write before it has ended.
         /// </summary>
         private static async Task WriteAfterAsync(Task previous, DataWriter writer, string line)
         {
             await previous;
+            await WriteLineAsync(writer, line);
+        }
+
+        /// <summary>
+        /// The dump file's writer is taken once the writes before, its opening among them, have ended.
+        /// </summary>
+        private async Task WriteToFileAfterAsync(Task previous, string line)
+        {
+            await previous;
+            if (fileWriter != null)
+            {
+                await WriteLineAsync(fileWriter, line);
+            }
+        }
+
+        /// <summary>
+        /// A failed write, such as one to a closed connection, drops that record only.
+        /// </summary>
+        private static async Task WriteLineAsync(DataWriter writer, string line)
+        {
             try
             {
                 writer.WriteString(line);
@@ -179,15 +198,6 @@ namespace TouchTestLib
             }
             catch (Exception)
             {
-            }
-        }
-
-        private async Task WriteToFileAfterAsync(Task previous, string line)
-        {
-            await previous;
-            if (fileWriter != null)
-            {
-                await WriteAfterAsync(previous, fileWriter, line);
             }
         }
 
