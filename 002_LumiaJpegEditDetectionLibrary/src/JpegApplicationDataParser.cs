@@ -42,33 +42,20 @@ namespace Lumia.JpegApplicationDataParserLibrary
         public bool Success { get; private set; }
 
         /// <summary>
-        /// The bytes from the SOF marker to the end of the file, counted by value: the sum of their
-        /// values, wrapping at 2^32. Added, removed or changed bytes there change it; segments
-        /// before SOF don't.
+        /// The number of bytes from the SOF marker to the end of the file; 0 when parsing failed.
+        /// Segments before SOF don't count, so adding or removing them doesn't change it.
         /// </summary>
-        public uint ByteCountExcludingDataBeforeSOF
+        public int ByteCountExcludingDataBeforeSOF
         {
-            get { return Success ? CountBytesFrom(sofOffset) : 0; }
+            get { return Success ? data.Length - sofOffset : 0; }
         }
 
         /// <summary>
-        /// The same count from the first SOS marker to the end of the file.
+        /// The number of bytes from the first SOS marker to the end of the file; 0 when parsing failed.
         /// </summary>
-        public uint ByteCountExcludingDataBeforeFirstSOS
+        public int ByteCountExcludingDataBeforeFirstSOS
         {
-            get { return Success ? CountBytesFrom(firstSosOffset) : 0; }
-        }
-
-        private uint CountBytesFrom(int offset)
-        {
-            uint count = 0;
-
-            for (int i = offset; i < data.Length; i++)
-            {
-                count = unchecked(count + data[i]);
-            }
-
-            return count;
+            get { return Success ? data.Length - firstSosOffset : 0; }
         }
 
         public JpegApplicationDataParser(byte[] jpegData)

@@ -10,10 +10,10 @@ namespace LumiaJpegEditDetectionLibrary.Tests
 {
     public class JpegEditDetectionTests
     {
-        // Offsets in the picture below, which stamping keeps: the Exif orientation value, a DHT
-        // byte (between SOF and SOS) and a scan byte.
+        // Offsets in the picture below: the Exif orientation value, which stamping keeps, and the
+        // SOS marker.
         const int OrientationOffset = 31;
-        const int DhtByteOffset = 136;
+        const int SosOffset = 142;
 
         /// <summary>
         /// SOI, Exif APP1 (big-endian, one IFD entry: orientation), DQT, SOF0, DHT, SOS, four scan
@@ -56,12 +56,12 @@ namespace LumiaJpegEditDetectionLibrary.Tests
         }
 
         [Fact]
-        public void ChangedScanByteIsAMismatch()
+        public void ScanByteRemovedIsAMismatch()
         {
             byte[] stamped = JpegEditDetection.AddEditDetectionCode(MakeJpeg());
-            stamped[stamped.Length - 4] ^= 0x01;
+            byte[] shortened = stamped.Take(stamped.Length - 4).Concat(stamped.Skip(stamped.Length - 3)).ToArray();
 
-            Assert.Equal(Result.VerificationCodeDoesNotMatch, JpegEditDetection.Detect(stamped));
+            Assert.Equal(Result.VerificationCodeDoesNotMatch, JpegEditDetection.Detect(shortened));
         }
 
         [Fact]
@@ -135,16 +135,16 @@ namespace LumiaJpegEditDetectionLibrary.Tests
         {
             byte[] stamped = JpegEditDetection.AddEditDetectionCode(MakeJpeg());
             int version = Encoding.ASCII.GetString(stamped).IndexOf("EditDetection\0") + 14 + 3;
-            int dht = stamped.Length - MakeJpeg().Length + DhtByteOffset;
-            stamped[dht] ^= 0x01;
+            int sos = stamped.Length - MakeJpeg().Length + SosOffset;
+            // A comment segment between SOF and SOS lengthens the version-1 count alone.
+            byte[] comment = { 0xFF, 0xFE, 0x00, 0x03, 0x00 };
+            byte[] lengthened = stamped.Take(sos).Concat(comment).Concat(stamped.Skip(sos)).ToArray();
 
-            // A change between SOF and SOS is outside the version-2 count.
-            Assert.Equal((Result)0, JpegEditDetection.Detect(stamped));
+            Assert.Equal((Result)0, JpegEditDetection.Detect(lengthened));
 
             stamped[version] = 1;
-            Assert.Equal(Result.VerificationCodeDoesNotMatch, JpegEditDetection.Detect(stamped));
-
-            stamped[dht] ^= 0x01;
+            lengthened[version] = 1;
+            Assert.Equal(Result.VerificationCodeDoesNotMatch, JpegEditDetection.Detect(lengthened));
             Assert.Equal((Result)0, JpegEditDetection.Detect(stamped));
         }
     }
