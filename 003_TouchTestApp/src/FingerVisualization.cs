@@ -303,6 +303,9 @@ namespace TouchTestApp
                 if (App.ShowFingerLegend)
                 {
                     this._Legend.Text = this.id_.ToString();
+                    // Beside the tip's right edge, level with its top, clear of the contact point.
+                    ((CompositeTransform)_Legend.RenderTransform).TranslateX = x + TipDiameter / 2;
+                    ((CompositeTransform)_Legend.RenderTransform).TranslateY = y - TipDiameter / 2;
                 }
                 else
                 {
