@@ -53,9 +53,15 @@ namespace FTDApp.Tests
 
         public static string Path { get; private set; }
 
+        /// <summary>
+        /// Every write of the run goes to the same file, since the stand-in reads it anew on each call.
+        /// </summary>
         public static void Write(JsonObject modem)
         {
-            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ftd-modem-" + Guid.NewGuid().ToString("N") + ".json");
+            if (Path == null)
+            {
+                Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ftd-modem-" + Guid.NewGuid().ToString("N") + ".json");
+            }
             File.WriteAllText(Path, modem.ToJsonString());
             Environment.SetEnvironmentVariable("FTD_MODEM_FILE", Path);
         }
