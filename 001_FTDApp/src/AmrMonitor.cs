@@ -41,6 +41,7 @@ namespace FTDApp
                         if (!bStatus)
                         {
                             Tracer.Print("AmrMonitor: UpdateMonitoringData() -- Init() failed");
+                            bRetval = false;
                         }
                         else if (bStatus)
                         {

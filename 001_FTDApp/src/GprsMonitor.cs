@@ -42,6 +42,7 @@ namespace FTDApp
                         if (!bStatus)
                         {
                             Tracer.Print("GprsMonitor: UpdateMonitoringData() -- InitFtdRuntime() failed");
+                            bRetval = false;
                         }
                         // The fetch needs an initialised runtime, so it is only attempted after
                         // InitAsync succeeds.

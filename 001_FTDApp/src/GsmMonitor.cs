@@ -41,6 +41,7 @@ namespace FTDApp
                         if (!bStatus)
                         {
                             Tracer.Print("GsmMonitor: UpdateMonitoringData() -- Init() failed");
+                            bRetval = false;
                         }
                         // GetGsmDataAsync needs the runtime initialised, so it runs only after
                         // InitAsync succeeds.

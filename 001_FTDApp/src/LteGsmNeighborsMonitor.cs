@@ -79,6 +79,12 @@ namespace FTDApp
                                 Tracer.Print("LteGsmNeighborsMonitor: UpdateMonitoringDataAsync() -- InitAsync() failed");
                             }
                         }
+                        else
+                        {
+                            Tracer.Print("LteGsmNeighborsMonitor: NetworkDataServiceClient.InstanceInit() returned null ptr");
+                            this.DataMonitorStatus = FtdFailReason.SERVICENOTINITED;
+                            result = false;
+                        }
                     }
                     catch (Exception e)
                     {

@@ -79,6 +79,12 @@ namespace FTDApp
                                 Tracer.Print("LteInterNeighborsMonitor: UpdateMonitoringDataAsync() -- InitAsync() failed");
                             }
                         }
+                        else
+                        {
+                            Tracer.Print("LteInterNeighborsMonitor: NetworkDataServiceClient.InstanceInit() returned null ptr");
+                            this.DataMonitorStatus = FtdFailReason.SERVICENOTINITED;
+                            result = false;
+                        }
                     }
                     catch (Exception e)
                     {

@@ -79,6 +79,12 @@ namespace FTDApp
                                 Tracer.Print("LteIntraNeighborsMonitor: UpdateMonitoringDataAsync() -- InitAsync() failed");
                             }
                         }
+                        else
+                        {
+                            Tracer.Print("LteIntraNeighborsMonitor: NetworkDataServiceClient.InstanceInit() returned null ptr");
+                            this.DataMonitorStatus = FtdFailReason.SERVICENOTINITED;
+                            result = false;
+                        }
                     }
                     catch (Exception e)
                     {

@@ -79,6 +79,12 @@ namespace FTDApp
                                 Tracer.Print("LteMonitor: UpdateMonitoringDataAsync() -- InitAsync() failed");
                             }
                         }
+                        else
+                        {
+                            Tracer.Print("LteMonitor: NetworkDataServiceClient.InstanceInit() returned null ptr");
+                            this.DataMonitorStatus = FtdFailReason.SERVICENOTINITED;
+                            result = false;
+                        }
                     }
                     catch (Exception e)
                     {

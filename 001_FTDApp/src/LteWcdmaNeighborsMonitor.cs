@@ -79,6 +79,12 @@ namespace FTDApp
                                 Tracer.Print("LteWcdmaNeighborsMonitor: UpdateMonitoringDataAsync() -- InitAsync() failed");
                             }
                         }
+                        else
+                        {
+                            Tracer.Print("LteWcdmaNeighborsMonitor: NetworkDataServiceClient.InstanceInit() returned null ptr");
+                            this.DataMonitorStatus = FtdFailReason.SERVICENOTINITED;
+                            result = false;
+                        }
                     }
                     catch (Exception e)
                     {

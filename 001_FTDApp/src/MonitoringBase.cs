@@ -299,7 +299,7 @@ namespace FTDApp
                 NetworkDataServiceClient ftdRuntime = NetworkDataServiceClient.InstanceInit();
                 // The RPC link is set up again first, and deinit is only attempted when that
                 // succeeds.
-                ret = await ftdRuntime.RpcInitAsync();
+                ret = ftdRuntime != null && await ftdRuntime.RpcInitAsync();
                 if (ret)
                 {
                     if (ftdRuntime != null)

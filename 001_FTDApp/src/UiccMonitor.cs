@@ -79,6 +79,12 @@ namespace FTDApp
 
                         }
                     }
+                    else
+                    {
+                        Tracer.Print("UiccMonitor: NetworkDataServiceClient.InstanceInit() returned null ptr");
+                        DataMonitorStatus = FtdFailReason.SERVICENOTINITED;
+                        ok = false;
+                    }
                 }
                 catch(Exception ex)
                 {

@@ -84,6 +84,12 @@ namespace FTDApp
                             }
                         }
                     }
+                    else
+                    {
+                        Lumia.TracingLib.Tracer.Print("3gDchStatusMonitor: NetworkDataServiceClient.InstanceInit() returned null ptr");
+                        DataMonitorStatus = FtdFailReason.SERVICENOTINITED;
+                        result = false;
+                    }
                 }
                 catch (System.Exception ex)
                 {

@@ -75,6 +75,12 @@ namespace FTDApp
                             }
                         }
                     }
+                    else
+                    {
+                        Lumia.TracingLib.Tracer.Print("3gNeighborListStatusMonitor: NetworkDataServiceClient.InstanceInit() returned null ptr");
+                        DataMonitorStatus = FtdFailReason.SERVICENOTINITED;
+                        result = false;
+                    }
                 }
                 catch (Exception ex)
                 {

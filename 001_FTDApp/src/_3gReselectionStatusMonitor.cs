@@ -85,6 +85,12 @@ namespace FTDApp
                             }
                         }
                     }
+                    else
+                    {
+                        Lumia.TracingLib.Tracer.Print("3gReselectionStatusMonitor: NetworkDataServiceClient.InstanceInit() returned null ptr");
+                        DataMonitorStatus = FtdFailReason.SERVICENOTINITED;
+                        result = false;
+                    }
                 }
                 catch (System.Exception ex)
                 {

@@ -91,6 +91,13 @@ namespace FTDApp.Tests
             Assert.Equal(0x3L, source.UMTSDefaultBandMask);
             Assert.Equal(0x1L, source.LTEDefaultBandMask);
             Assert.Equal(8L, source.NVIStoredVersionInfo);
+
+            // A failed version read, here with the service gone, keeps the stored defaults.
+            Modem.Remove();
+            Assert.False(await source.InitDataSourcesAsync());
+            Assert.Equal(0x3L, source.UMTSDefaultBandMask);
+            Assert.Equal(0x1L, source.LTEDefaultBandMask);
+            Assert.Equal(8L, source.NVIStoredVersionInfo);
         }
 
         static PhoneRuntimeDataSource readingApp;
@@ -143,6 +150,11 @@ namespace FTDApp.Tests
             Assert.False(await monitor.InitAsync());
             Assert.Equal(FtdFailReason.SERVICEPROXYFAILED, monitor.DataMonitorStatus);
             Assert.Equal(FtdFailReason.FTD_SERVICE_INIT_FAILED, monitor.GetLastRuntimeFailReason());
+            // Every monitor reports the failed init as a failed reading.
+            foreach (object[] reading in Readings())
+            {
+                Assert.False(await source.GetDataMonitorSource((string)reading[0]).UpdateMonitoringDataAsync());
+            }
             // No rows of an earlier reading are handed on as if they were current.
             await monitor.UpdateMonitoringDataAsync();
             Assert.Empty(monitor.GetMonitoringDataItems());

@@ -187,11 +187,11 @@ namespace FTDApp.Data
                 PhoneRuntimeDataSource.Instance = new PhoneRuntimeDataSource();
             }
 
-            // This returns null whenever the start-up task is still running, faulted or was
-            // cancelled, so callers must retry. RanToCompletion only means the task finished;
+            // This returns null whenever the start-up task is missing, still running, faulted or
+            // was cancelled, so callers must retry. RanToCompletion only means the task finished;
             // whether the service and data sources came up is in
             // FtdServiceInitDuringAppStartSucceeded and InitDataSourcesDuringAppStartSucceeded.
-            if (FtdServiceInitAppStartTask.Status == TaskStatus.RanToCompletion)
+            if (FtdServiceInitAppStartTask != null && FtdServiceInitAppStartTask.Status == TaskStatus.RanToCompletion)
             {
                 Tracer.Exit("PhoneRuntimeDataSource.GetInstance(), RanToCompletion");
                 return PhoneRuntimeDataSource.Instance;
@@ -727,8 +727,8 @@ namespace FTDApp.Data
                     retValue = false;
                 }
 
-                // Store the UMTS and LTE bands as default bands if both of them are zero or if the NVI version differs from the one stored earlier
-                if ((this.UMTSDefaultBandMask == 0 && this.LTEDefaultBandMask == 0) || this.NVIStoredVersionInfo != versionInfo)
+                // Store the UMTS and LTE bands as default bands if both of them are zero or if the NVI version read differs from the one stored earlier
+                if ((this.UMTSDefaultBandMask == 0 && this.LTEDefaultBandMask == 0) || (status && this.NVIStoredVersionInfo != versionInfo))
                 {
                     // The defaults are copied from the locked masks that were just read. For
                     // example, if the stored NVI version is 5 and the modem now reports 6, the
