@@ -90,8 +90,11 @@ namespace FTDApp
             {
                 NetworkDataServiceClient ftdRuntime = NetworkDataServiceClient.InstanceInit();
 
-                // Each call creates a new source and overwrites the field. Dispose only disposes
-                // the most recent one.
+                // Each call replaces the source of the call before, disposing it first.
+                if (tokenSource != null)
+                {
+                    tokenSource.Dispose();
+                }
                 tokenSource = new CancellationTokenSource();
 
                 CancellationToken token = tokenSource.Token;
@@ -112,16 +115,17 @@ namespace FTDApp
                     {
                         Tracer.Print("ServiceClientInterface: InitFtdRuntime() -- GetRpcConnectionStatusAsync failed -- FTD service not available.");
 
-                        // The 30-second wait happens only when the task is in the Running state.
-                        // In any other state this branch is skipped and the result stays false.
-                        if (task.Status == TaskStatus.Running)
+                        // The 30-second wait happens only while the init task has not completed.
+                        // The task is the proxy of an async lambda, so it never reports Running.
+                        // Once it has completed, this branch is skipped and the result stays false.
+                        if (!task.IsCompleted)
                         {
                             Tracer.Print("ServiceClientInterface: InitFtdRuntime() -- 2nd, still waiting for finishing ftdRuntime.Init()");
                             // Blocks the calling thread for up to 30 * 1000 = 30000 ms. The bool
                             // result is ignored; the task status is checked again instead.
                             task.Wait(30 * 1000);
 
-                            if (task.Status == TaskStatus.Running)
+                            if (!task.IsCompleted)
                             {
                                 Tracer.Print("ServiceClientInterface: InitFtdRuntime() -- ftdRuntime.Init() not finished. Canceling the task!!!");
                                 // The token was passed only to Task.Run, not to RpcInitAsync.
@@ -156,9 +160,10 @@ namespace FTDApp
                     bReturn = false;
                 }
             }
-            catch (Exception)
+            catch (Exception x)
             {
                 Tracer.Print("ServiceClientInterface: Exception happened with InitFtdRuntime()");
+                Tracer.Error(x);
                 bReturn = false;
             }
 
