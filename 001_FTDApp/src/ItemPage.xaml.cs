@@ -68,8 +68,8 @@ namespace FTDApp
 
 
         /// <summary>
-        /// Restarts polling whenever the app resumes, even if the user had paused. The Play/Pause
-        /// buttons are reset to match.
+        /// Restarts polling whenever the app resumes while this page is shown, even if the user had
+        /// paused. The Play/Pause buttons are reset to match.
         /// </summary>
         void AppResuming(object sender, object e)
         {
@@ -422,6 +422,7 @@ namespace FTDApp
             // The navigation parameter is the category name. It is the key both for the displayed
             // item and for the monitor source.
             this.MonitorSourceName = (string)e.NavigationParameter;
+            ReloadCounter = 0;
 
             // Get only one data item
             FtdAppDataItem item = await FtdAppDataSource.GetItemAsync(MonitorSourceName);
@@ -503,6 +504,8 @@ namespace FTDApp
             this.navigationHelper.OnNavigatedFrom(e);
 
             StopTimer();
+            // A page that was left no longer restarts the shared timer when the app resumes.
+            Application.Current.Resuming -= this.AppResuming;
 
             /// Give some time for dispatcher timer thread to detect that navigation is made out and avoid to call data update while transitioning out/in 
             await Task.Delay(TimeSpan.FromSeconds(3.0)); 

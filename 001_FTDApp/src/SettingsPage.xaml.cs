@@ -84,7 +84,7 @@ namespace FTDApp
             "WLAN France 2400",
             "WLAN Spain 2400",
             "WLAN Japan 2400",
-			"WLAN US 2400",
+			"WLAN US 5000",
             "WLAN Europe 5000",
             "WLAN France 5000",
             "WLAN Spain 5000",
@@ -156,7 +156,7 @@ namespace FTDApp
         public bool CreateBandViewList()
         {
             // Rebuilds item.Bands from scratch. It reads item.RuntimeData, so OnNavigatedTo must
-            // have set that first. Any exception or a zero tuned mask makes it return false.
+            // have set that first. Any exception or two zero tuned masks make it return false.
             Tracer.Enter("SettingsPage.CreateBandViewList()");
             int bandIndex = 0;
             long tunedBit = 0;
@@ -177,9 +177,9 @@ namespace FTDApp
                 long lteTunedBands = runtimeData.LTETunedBands;
                 long umtsTunedBands = runtimeData.UMTSTunedBands;
 
-                // Both tuned masks must be nonzero. If either is 0, nothing is listed, not even
-                // the technology that does have bands.
-                if ((umtsTunedBands != 0) && (lteTunedBands != 0))
+                // At least one tuned mask must be nonzero. A technology whose mask is 0 lists no
+                // bands.
+                if ((umtsTunedBands != 0) || (lteTunedBands != 0))
                 {
                     long lteLockedBands = runtimeData.LTELockedBands;
                     int networkMode = runtimeData.NetworkMode;
@@ -692,6 +692,7 @@ namespace FTDApp
                         {
                             Tracer.Print("SettingsPage: setBandMaskButton_Click() -- SetLteBandsAsync succeeded = " +
                                                       runtimeData.LTETunedBands);
+                            runtimeData.LTELockedBands = runtimeData.LTETunedBands;  // update new band setting default to runtime data
                         }
                     }
 

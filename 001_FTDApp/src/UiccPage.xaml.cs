@@ -47,8 +47,8 @@ namespace FTDApp
         #endregion
 
         /// <summary>
-        /// Counts consecutive reads that returned nothing or found the service inactive. Only a
-        /// non-empty result resets it. Being static, it carries over between visits to the page.
+        /// Counts consecutive reads that returned nothing or found the service inactive. A non-empty
+        /// result or a new visit to the page resets it.
         /// </summary>
         private static int ReloadCounter = 0;
         /// <summary>
@@ -67,8 +67,8 @@ namespace FTDApp
             this.navigationHelper = new NavigationHelper(this);
             this.navigationHelper.LoadState += this.NavigationHelper_LoadState;
             this.navigationHelper.SaveState += this.NavigationHelper_SaveState;
-            // Restarts polling on every app resume, even when a successful read had already
-            // stopped it.
+            // Restarts polling on every app resume while this page is shown, even when a
+            // successful read had already stopped it.
             Application.Current.Resuming += new EventHandler<Object>(this.AppResuming);
             Tracer.Exit("UiccPage()");
         }
@@ -302,6 +302,7 @@ namespace FTDApp
                 // The navigation parameter must be a string. It names both the view item and the
                 // monitor source.
                 this.MonitorSourceName = (string)e.NavigationParameter; 
+                UiccPage.ReloadCounter = 0;
                 FtdAppDataItem item = await FtdAppDataSource.GetItemAsync(this.MonitorSourceName);
                 this.DefaultViewModel["Item"] = item;
 
@@ -407,6 +408,8 @@ namespace FTDApp
             // Polling stops before the monitor is uninitialized, so no tick starts a new read
             // against it afterwards.
             this.StopTimer();
+            // A page that was left no longer restarts the shared timer when the app resumes.
+            Application.Current.Resuming -= this.AppResuming;
             if (dataMonitor != null)
                 dataMonitor.UninitializeAsync();
             this.navigationHelper.OnNavigatedFrom(e);
