@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Windows.UI.Input;
 
 namespace TouchTestApp
@@ -122,9 +123,9 @@ namespace TouchTestApp
                 id_ = 0;
             }
 
-            // Sixteen fields. Convert.ToInt32 rounds to nearest with ties to even, so 2.5 becomes
-            // 2 and 3.5 becomes 4.
-            string str = string.Format("({0},{1},{2},{3},{4:F2},{5:F2},{6},{7},{8},{9},{10},{11},{12},{13},{14},{15}",
+            // Sixteen fields, decimals with a point whatever the locale. Convert.ToInt32 rounds to
+            // nearest with ties to even, so 2.5 becomes 2 and 3.5 becomes 4.
+            string str = string.Format(CultureInfo.InvariantCulture, "({0},{1},{2},{3},{4:F2},{5:F2},{6},{7},{8},{9},{10},{11},{12},{13},{14},{15}",
                             Convert.ToInt32(x),
                             Convert.ToInt32(y),
                             Convert.ToInt32(pp.Z),
@@ -164,7 +165,7 @@ namespace TouchTestApp
         {
             string s = "[({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12},{13},{14},{15}),'OK','']";
 
-            string ret = string.Format(s,
+            string ret = string.Format(CultureInfo.InvariantCulture, s,
                             Convert.ToInt32(pp.Position.X),
                             Convert.ToInt32(pp.Position.Y),
                             0,

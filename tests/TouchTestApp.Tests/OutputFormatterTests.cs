@@ -12,7 +12,10 @@ namespace TouchTestApp.Tests
     {
         public OutputFormatterTests()
         {
-            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            // A locale whose decimal separator is a comma: the records keep their points.
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = comma;
         }
 
         static PenPoint Point(PenPointStatus status, int penState, uint id)
