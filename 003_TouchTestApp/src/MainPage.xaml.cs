@@ -36,15 +36,19 @@ namespace TouchTestApp
                 // Not affected by OnNavigateTo
                 Windows.Phone.UI.Input.HardwareButtons.BackPressed += HardwareButtons_BackPressed;
 
-                btnTCP.IsChecked = true;
+                // The protocol LoadAppSettings set from the saved choice, TCP when none was saved.
+                btnTCP.IsChecked = App.TouchTestLib.TestOutput.UseTCP;
                 if (App.LocalIP != null)
                 {
                     string ip = App.LocalIP;
                     txtLocalIP.Text = ip + ":50007";
 
-                    // Just initialize IP address to local ip by default
-                    txtIP.Text = ip.Substring(0, ip.LastIndexOf('.') + 1); // up to last segment separator
-                    txtPort.Text = "5000";
+                    // Just initialize IP address to local ip by default, when no address was saved
+                    if (ReadValue("networkAddress", null) == null)
+                    {
+                        txtIP.Text = ip.Substring(0, ip.LastIndexOf('.') + 1); // up to last segment separator
+                        txtPort.Text = "5000";
+                    }
                 }
                 else
                     txtLocalIP.Text = "N/A";
@@ -178,8 +182,9 @@ namespace TouchTestApp
             {
                 if (!testOutput.SendToNetwork)
                 {
-                    // Stays disabled until TestOutput_NetworkSenderConnected re-enables it, so a
-                    // second click can't start another connection attempt while one is pending.
+                    // Stays disabled until TestOutput_NetworkSenderConnected, or the failure below,
+                    // re-enables it, so a second click can't start another connection attempt while
+                    // one is pending.
                     wifiButton.IsEnabled = false;
                     if (btnTCP.IsChecked == true)
                         testOutput.UseTCP = true;
@@ -206,10 +211,11 @@ namespace TouchTestApp
             }
             catch (Exception ex)
             {
+                // Not waited for: the dialog needs this UI thread to complete.
                 var t = new MessageDialog("Error: " + ex.Message, "Network sender startup failed.").ShowAsync().AsTask();
-                t.Wait();
                 testOutput.SendToNetwork = false;
                 UpdateButtonStates();
+                wifiButton.IsEnabled = true;
             }
         }
 
@@ -229,6 +235,7 @@ namespace TouchTestApp
                 if(status != AsyncStatus.Completed)
                 {
                     App.TouchTestLib.TestOutput.SendToNetwork = false;
+                    UpdateButtonStates();
                     txtOutput.Text += "Connection failed, error: " + error + "\n";
                 }
                 else
