@@ -46,8 +46,8 @@ namespace FTDApp
                     {
                         // First we need to initialize FTD Runtime
                         ok = await InitAsync();
-                        // An init failure returns false and leaves DataMonitorStatus unchanged;
-                        // only the query below updates it.
+                        // An init failure returns false with the status InitAsync recorded; the
+                        // query below sets it otherwise.
                         if (!ok)
                         {
                             Tracer.Print("UiccMonitor: UpdateMonitoringDataAsync() -- InitFtdRuntime() failed");
