@@ -24,9 +24,9 @@ namespace FTDApp
         {
             Tracer.Enter("ActiveSystemInfoMonitor.UpdateMonitoringDataAsync()");
             bool bRetval = true;
-            // Status is set before the busy check, so a call turned away as busy shows InProgress
+            // Status is set before the busy check, so a call turned away as busy shows PENDING
             // and not a result left from an earlier run.
-            DataMonitorStatus = FtdFailReason.FtdInProgress;
+            DataMonitorStatus = FtdFailReason.PENDING;
             // Only one reading may use the runtime at a time. The flag is set before the first
             // await, so a call started while this one awaits is rejected, not queued.
             if (!FTD_BUSY)

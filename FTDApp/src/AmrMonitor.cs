@@ -24,9 +24,9 @@ namespace FTDApp
         {
             Tracer.Enter("AmrMonitor: UpdateMonitoringDataAsync()");
             bool bRetval = true;
-            // Set before the busy check, so a rejected call shows InProgress and not a stale
+            // Set before the busy check, so a rejected call shows PENDING and not a stale
             // result.
-            this.DataMonitorStatus = FtdFailReason.FtdInProgress;
+            this.DataMonitorStatus = FtdFailReason.PENDING;
             // The flag is checked and set before the first await, so a second reading started
             // meanwhile is rejected rather than sharing the runtime.
             if (!FTD_BUSY)
@@ -59,7 +59,7 @@ namespace FTDApp
                                 else
                                 {
                                     Tracer.Print("AmrMonitor: UpdateMonitoringData() -- GetAmrDataAsync() succeeded");
-                                    this.DataMonitorStatus = FtdFailReason.FtdOk;
+                                    this.DataMonitorStatus = FtdFailReason.FTD_OK;
                                 }
                             }
                             catch (Exception e)

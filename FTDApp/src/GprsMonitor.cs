@@ -25,9 +25,9 @@ namespace FTDApp
         {
             Tracer.Enter("GprsMonitor: UpdateMonitoringDataAsync()");
             bool bRetval = true;
-            // Set before the busy check, so a rejected call shows InProgress instead of a previous
+            // Set before the busy check, so a rejected call shows PENDING instead of a previous
             // result.
-            this.DataMonitorStatus = FtdFailReason.FtdInProgress;
+            this.DataMonitorStatus = FtdFailReason.PENDING;
             if (!FTD_BUSY)
             {
                 // Claimed before the first await, so any reading started while this one awaits
@@ -62,7 +62,7 @@ namespace FTDApp
                                 else
                                 {
                                     Tracer.Print("GprsMonitor: UpdateMonitoringData() -- GetGprsEgprsDataAsync() succeeded");
-                                    this.DataMonitorStatus = FtdFailReason.FtdOk;
+                                    this.DataMonitorStatus = FtdFailReason.FTD_OK;
                                 }
                             }
                             catch (Exception e)

@@ -24,9 +24,9 @@ namespace FTDApp
         {
             Tracer.Enter("GsmMonitor: UpdateMonitoringDataAsync()");
             bool bRetval = true;
-            // Set before the busy check, so a call rejected as busy leaves InProgress and not an
+            // Set before the busy check, so a call rejected as busy leaves PENDING and not an
             // earlier outcome.
-            this.DataMonitorStatus = FtdFailReason.FtdInProgress;
+            this.DataMonitorStatus = FtdFailReason.PENDING;
             if (!FTD_BUSY)
             {
                 // Only one reading may hold the runtime. The flag is taken before the first await,
@@ -60,7 +60,7 @@ namespace FTDApp
                                 else
                                 {
                                     Tracer.Print("GsmMonitor: UpdateMonitoringData() -- GetGsmDataAsync() succeeded");
-                                    this.DataMonitorStatus = FtdFailReason.FtdOk;
+                                    this.DataMonitorStatus = FtdFailReason.FTD_OK;
                                 }
                             }
                             catch (Exception e)

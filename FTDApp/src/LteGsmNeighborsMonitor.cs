@@ -54,7 +54,7 @@ namespace FTDApp
                                     if (result)
                                     {
                                         Tracer.Print("LteGsmNeighborsMonitor: UpdateMonitoringData() -- GetLteGsmNeighborsAsync succeeded");
-                                        this.DataMonitorStatus = FtdFailReason.NoFailure;
+                                        this.DataMonitorStatus = FtdFailReason.FTD_OK;
                                     }
                                     else
                                     {

@@ -54,7 +54,7 @@ namespace FTDApp
                                     if (result)
                                     {
                                         Tracer.Print("LteInterNeighborsMonitor: UpdateMonitoringData() -- GetLteInterNeighborsAsync succeeded");
-                                        this.DataMonitorStatus = FtdFailReason.NoFailure;
+                                        this.DataMonitorStatus = FtdFailReason.FTD_OK;
                                     }
                                     else
                                     {

@@ -141,7 +141,7 @@ namespace FTDApp
             bool ret = true;
             // Cleared first so a reason left by an earlier call does not carry over. Each branch
             // below then sets its own.
-            DataMonitorStatus = FtdFailReason.NONE;
+            DataMonitorStatus = FtdFailReason.FTD_OK;
 
             NetworkDataServiceClient ftdRuntime = NetworkDataServiceClient.InstanceInit();
             uint slotCount = 0;
@@ -173,13 +173,13 @@ namespace FTDApp
                             {
                                 // A zero card count is not treated as a failure. ret stays true,
                                 // so callers must read DataMonitorStatus to tell CARDNOTINITED
-                                // apart from NONE.
+                                // apart from FTD_OK.
                                 Tracer.Print("MonitoringBase: GetCardStatusAsync() -- Innoroute device not initialized yet.");
                                 DataMonitorStatus = FtdFailReason.CARDNOTINITED;
                             }
                             else
                             {
-                                DataMonitorStatus = FtdFailReason.NONE;
+                                DataMonitorStatus = FtdFailReason.FTD_OK;
                             }
                         }
                     }

@@ -65,7 +65,7 @@ namespace FTDApp
                                 {
                                     Tracer.Print("QosMonitor: UpdateMonitoringData() -- GetQosUmtsDataAsync() succeeded");
 
-                                    DataMonitorStatus = FtdFailReason.NO_ERROR;
+                                    DataMonitorStatus = FtdFailReason.FTD_OK;
                                 }
                             }
                             catch (Exception excp)

@@ -61,7 +61,7 @@ namespace FTDApp
                                 if (ok)
                                 {
                                     Tracer.Print("UiccMonitor: UpdateMonitoringData() -- GetUiccDataAsync succeeded");
-                                    DataMonitorStatus = FtdFailReason.None;
+                                    DataMonitorStatus = FtdFailReason.FTD_OK;
                                 }
                                 else
                                 {

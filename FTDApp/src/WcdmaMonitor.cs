@@ -61,7 +61,7 @@ namespace FTDApp
                             if (processingSuccess)
                             {
                                 Tracer.Print("WcdmaMonitor: UpdateMonitoringData() -- GetWcdmaDataAsync succeeded");
-                                DataMonitorStatus = FtdFailReason.Success;
+                                DataMonitorStatus = FtdFailReason.FTD_OK;
                             }
                             else
                             {

@@ -60,7 +60,7 @@ namespace FTDApp
                                     // Succeeded get network info data
 
                                     Lumia.TracingLib.Tracer.Print("3gDchStatusMonitor: UpdateMonitoringData() -- Get3gDchStatusAsync succeeded");
-                                    DataMonitorStatus = FtdFailReason.PASS;
+                                    DataMonitorStatus = FtdFailReason.FTD_OK;
                                 }
                                 else
                                 {

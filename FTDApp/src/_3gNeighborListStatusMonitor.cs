@@ -51,7 +51,7 @@ namespace FTDApp
                                     // Succeeded
 
                                     Lumia.TracingLib.Tracer.Print("3gNeighborListStatusMonitor: UpdateMonitoringData() -- Get3gNeighborListStatusAsync succeeded");
-                                    DataMonitorStatus = FtdFailReason.PASS;
+                                    DataMonitorStatus = FtdFailReason.FTD_OK;
                                 }
                                 else
                                 {

@@ -60,7 +60,7 @@ namespace FTDApp
                                     // Succeeded get network info data
 
                                     Lumia.TracingLib.Tracer.Print("3gReselectionStatusMonitor: UpdateMonitoringData() -- Get3gReselectionStatusAsync succeeded");
-                                    DataMonitorStatus = FtdFailReason.PASS;
+                                    DataMonitorStatus = FtdFailReason.FTD_OK;
                                 }
                                 else
                                 {

@@ -3,21 +3,12 @@
 namespace MMO.FTD
 {
     /// <summary>
-    /// Why the last call failed. Names that stand for one outcome share its value: the success
-    /// names, and the in-progress names.
+    /// Why the last call failed; FTD_OK when it didn't.
     /// </summary>
     public enum FtdFailReason
     {
         FTD_OK = 0,
-        FtdOk = FTD_OK,
-        NoFailure = FTD_OK,
-        PASS = FTD_OK,
-        Success = FTD_OK,
-        NO_ERROR = FTD_OK,
-        None = FTD_OK,
-        NONE = FTD_OK,
         PENDING = 1,
-        FtdInProgress = PENDING,
         FTD_SERVICE_INIT_FAILED,
         FTD_RPC_CALL_FAIL,
         FTD_NOT_READY,

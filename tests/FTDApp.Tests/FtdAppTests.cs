@@ -163,7 +163,7 @@ namespace FTDApp.Tests
         [Theory]
         [InlineData(1, 0, true, FtdFailReason.CARDNOTINITED)]
         [InlineData(0, 1, false, FtdFailReason.CLIENTFAILURE)]
-        [InlineData(1, 1, true, FtdFailReason.NONE)]
+        [InlineData(1, 1, true, FtdFailReason.FTD_OK)]
         public async Task CardCheckOnInit(int slots, int cards, bool initResult, FtdFailReason status)
         {
             var modem = Modem.Default();
