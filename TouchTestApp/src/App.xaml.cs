@@ -33,33 +33,13 @@ namespace TouchTestApp
         public static string BackgroundImageFileName { get; set; }
 
         /// <summary>
-        /// The indicator switches MainPage sets; FingerVisualization reads them through the Show
-        /// names below.
+        /// The indicator switches MainPage sets and FingerVisualization reads: all indicators, the
+        /// pointer trails, the finger legend and the hover indicator (the crosshair on each contact).
         /// </summary>
         public static bool DrawIndicatorsMaster { get; set; }
         public static bool DrawPointerTrails { get; set; }
         public static bool DrawFingerLegend { get; set; }
         public static bool DrawHoverIndicator { get; set; }
-
-        public static bool ShowFingers
-        {
-            get { return DrawIndicatorsMaster; }
-        }
-
-        public static bool ShowFingerTrails
-        {
-            get { return DrawPointerTrails; }
-        }
-
-        public static bool ShowFingerLegend
-        {
-            get { return DrawFingerLegend; }
-        }
-
-        public static bool ShowFingerCrosshair
-        {
-            get { return DrawHoverIndicator; }
-        }
 
         /// <summary>
         /// The phone's first IPv4 address on a local network, or null when it has none.

@@ -44,9 +44,9 @@ namespace TouchTestApp
                 set
                 {
                     this.present_ = value;
-                    // Shapes appear only when both the finger is present and App.ShowFingers is
-                    // set; any other combination hides them.
-                    if (this.present_ && App.ShowFingers)
+                    // Shapes appear only when both the finger is present and
+                    // App.DrawIndicatorsMaster is set; any other combination hides them.
+                    if (this.present_ && App.DrawIndicatorsMaster)
                     {
                         Show();
                     }
@@ -74,7 +74,7 @@ namespace TouchTestApp
 
 
             /// <summary>
-            /// Crosshair shapes are added to the parent only if App.ShowFingerCrosshair is set at
+            /// Crosshair shapes are added to the parent only if App.DrawHoverIndicator is set at
             /// construction; the legend and trail path are always added.
             /// </summary>
             public Finger(Panel parent, int slotId)
@@ -133,7 +133,7 @@ namespace TouchTestApp
                 _Path.Data = new PathGeometry();
 
                 _Path.StrokeThickness = 3; // Thick the line a bit.
-                // Trail visibility is read from App.ShowFingerTrails only here; call
+                // Trail visibility is read from App.DrawPointerTrails only here; call
                 // UpdatePathVisibility again after that flag changes.
                 UpdatePathVisibility();
 
@@ -148,7 +148,7 @@ namespace TouchTestApp
                 _Path.IsHitTestVisible = false;
 
                 parent.Children.Add(_Legend);
-                if (App.ShowFingerCrosshair)
+                if (App.DrawHoverIndicator)
                 {
                     parent.Children.Add(_X);
                     parent.Children.Add(_Y);
@@ -181,7 +181,7 @@ namespace TouchTestApp
 
             public void Set(int x, int y, int z, int slopeX, int slopeY, bool present, bool touch, int confidence, double objectRadiusLong, double objectRadiusShort, double objectRotationAngle, bool isShapeValid, double touchPressure)
             {
-                if (App.ShowFingerCrosshair)
+                if (App.DrawHoverIndicator)
                 {
                     _X.X1 = 0;
                     _X.X2 = FingerVisualization.SceneWidth;
@@ -300,7 +300,7 @@ namespace TouchTestApp
                 }
 
                 // Update screen.
-                if (App.ShowFingerLegend)
+                if (App.DrawFingerLegend)
                 {
                     this._Legend.Text = this.id_.ToString();
                     // Beside the tip's right edge, level with its top, clear of the contact point.
@@ -340,11 +340,11 @@ namespace TouchTestApp
             /// </summary>
             public void Show()
             {
-                if (!App.ShowFingers)
+                if (!App.DrawIndicatorsMaster)
                 {
                     return;
                 }
-                if (App.ShowFingerCrosshair)
+                if (App.DrawHoverIndicator)
                 {
                     _X.Visibility = Visibility.Visible;
                     _Y.Visibility = Visibility.Visible;
@@ -352,7 +352,7 @@ namespace TouchTestApp
                     _Angle.Visibility = Visibility.Visible;
                     _Z.Visibility = Visibility.Visible;
                 }
-                if (App.ShowFingerLegend)
+                if (App.DrawFingerLegend)
                 {
                     _Legend.Visibility = Visibility.Visible;
                 }
@@ -378,7 +378,7 @@ namespace TouchTestApp
 
             public void UpdatePathVisibility()
             {
-                if (App.ShowFingerTrails)
+                if (App.DrawPointerTrails)
                 {
                     ShowPath();
                 }
