@@ -58,9 +58,9 @@ namespace FTDApp
         /// <summary>
         /// Returns the RpcInitAsync result directly. Any exception is traced and reported as false.
         /// </summary>
-        public async Task<bool> InitServiceTrickerStartUp()
+        public async Task<bool> InitServiceTriggerStartUp()
         {
-            Tracer.Enter("ServiceClientInterface.InitServiceTrickerStartUp()");
+            Tracer.Enter("ServiceClientInterface.InitServiceTriggerStartUp()");
             bool bReturn = false;
             try
             {
@@ -70,11 +70,11 @@ namespace FTDApp
             }
             catch (Exception x)
             {
-                Tracer.Print("ServiceClientInterface: Exception happened with InitServiceTrickerStartUp()");
+                Tracer.Print("ServiceClientInterface: Exception happened with InitServiceTriggerStartUp()");
                 Tracer.Error(x);
                 bReturn = false;
             }
-            Tracer.Exit("ServiceClientInterface.InitServiceTrickerStartUp()");
+            Tracer.Exit("ServiceClientInterface.InitServiceTriggerStartUp()");
             return bReturn;
         }
 

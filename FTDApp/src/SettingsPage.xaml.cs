@@ -350,7 +350,7 @@ namespace FTDApp
                     // when leaving.
                     initSucceeded = (DefaultFtdDataSource.BandLockInitStatus ||
                                      DefaultFtdDataSource.CmasRmtInitStatus ||
-                                     DefaultFtdDataSource.EsnModeInitStatus);  // return true as long as one of the handle successful e.g. band lock, cmas, or esn mode
+                                     DefaultFtdDataSource.EnsModeInitStatus);  // return true as long as one of the handle successful e.g. band lock, cmas, or ens mode
 
                     if (initSucceeded == true)
                     {
@@ -522,7 +522,7 @@ namespace FTDApp
         public void SetSettingsViewControlStatus()
         {
             Tracer.Enter("SettingsPage.SetSettingsViewControlStatus()");
-            // Each feature control follows its own init flag, so band locking, ESN mode and CMAS
+            // Each feature control follows its own init flag, so band locking, ENS mode and CMAS
             // RMT are enabled independently of one another.
             if(DefaultFtdDataSource.BandLockInitStatus == false)
             {
@@ -540,15 +540,15 @@ namespace FTDApp
                 Tracer.Print("Band lock view controls enabled");
             }
 
-            if(DefaultFtdDataSource.EsnModeInitStatus == false)
+            if(DefaultFtdDataSource.EnsModeInitStatus == false)
             {
                 ensToggleSwitch.IsEnabled = false;
-                Tracer.Print("ESN mode control disabled");
+                Tracer.Print("ENS mode control disabled");
             }
             else
             {
                 ensToggleSwitch.IsEnabled = true;
-                Tracer.Print("ESN mode control enabled");
+                Tracer.Print("ENS mode control enabled");
             }
 
             if (DefaultFtdDataSource.CmasRmtInitStatus == false)
@@ -613,7 +613,7 @@ namespace FTDApp
 
                 // rather than waiting for reply about to  band settings enabled status
                 // do this now before waiting for reply
-                // notice that ESN and CMAS locking cannot be disabled - others are two-way actual data transfer to
+                // notice that ENS and CMAS locking cannot be disabled - others are two-way actual data transfer to
                 // telephony stack only, if needed to changed UX variables can be set at CreateBandViewList 
                 bandSelectionListView.IsEnabled = false;
                 // Controls are disabled before any await, so a second tap cannot start an
@@ -908,7 +908,7 @@ namespace FTDApp
 
                 // rather than waiting for reply about to  band settings enabled status
                 // do this now before waiting for reply
-                // notice that ESN and CMAS locking cannot be disabled - others are two-way actual data transfer to
+                // notice that ENS and CMAS locking cannot be disabled - others are two-way actual data transfer to
                 // telephony stack only, if needed to changed UX variables can be set at CreateBandViewList 
                 bandSelectionListView.IsEnabled = false;
                 setBandMaskButton.IsEnabled = false;

@@ -336,7 +336,7 @@ namespace FTDApp
             Tracer.Exit("UiccPage.NavigationHelper_LoadState()");
         }
 
-        private void Timer_Tick(object sender2, object e2)
+        private void Timer_Tick(object sender, object e)
         {
             // The same check is made inside the update method. This one only adds a trace line
             // when a tick is skipped.

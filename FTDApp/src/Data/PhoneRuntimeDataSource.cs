@@ -30,7 +30,7 @@ namespace FTDApp.Data
         private bool isSMSStorageLimited;
 
         private bool bandLockInitStatus;
-        private bool esnModeInitStatus;
+        private bool ensModeInitStatus;
         private bool cmasRmtInitStatus;
         private bool nviInitStatus;
         #endregion
@@ -113,7 +113,7 @@ namespace FTDApp.Data
                         // interrupt the RPC init, the data source reads or the modem mask call.
                         FtdServiceInitAppStartTask = Task.Run(async () =>
                         {
-                            FtdServiceInitDuringAppStartSucceeded = await ftdInterface.InitServiceTrickerStartUp();
+                            FtdServiceInitDuringAppStartSucceeded = await ftdInterface.InitServiceTriggerStartUp();
                             
                             if (FtdServiceInitDuringAppStartSucceeded)
                             {
@@ -206,18 +206,18 @@ namespace FTDApp.Data
         public MonitoringBase GetDataMonitorSource(string ItemId)
         {
             Tracer.Enter("PhoneRuntimeDataSource.GetDataMonitorSource()");
-            MonitoringBase m = null;
+            MonitoringBase monitor = null;
 
             try
             {
                 // Returns the first source whose itemId matches with ordinal string equality, or
                 // null if none does. With duplicate ids, the order of the constructor's Add calls
                 // decides which one wins.
-                foreach (MonitoringBase m1 in monitoringDataSources)
+                foreach (MonitoringBase source in monitoringDataSources)
                 {
-                    if (m1.itemId == ItemId)
+                    if (source.itemId == ItemId)
                     {
-                        m = m1;
+                        monitor = source;
                         break;
                     }
                 }
@@ -229,7 +229,7 @@ namespace FTDApp.Data
             }
 
             Tracer.Exit("PhoneRuntimeDataSource.GetDataMonitorSource()");
-            return m;
+            return monitor;
         }
 		
         /// <summary>
@@ -583,7 +583,7 @@ namespace FTDApp.Data
             // the method returns false.
             BandLockInitStatus = true;
             NviInitStatus = true;
-            EsnModeInitStatus = true;
+            EnsModeInitStatus = true;
             CmasRmtInitStatus = true;
 
             try
@@ -673,7 +673,7 @@ namespace FTDApp.Data
                 else
                 {
                     Tracer.Print("InitDataSourcesAsync() -- GetENSModeAsync failed");
-                    EsnModeInitStatus = false;
+                    EnsModeInitStatus = false;
                     retValue = false;
                 }
 
@@ -814,15 +814,15 @@ namespace FTDApp.Data
         /// <summary>
         /// Cleared when reading the ENS mode fails during start-up.
         /// </summary>
-        public bool EsnModeInitStatus
+        public bool EnsModeInitStatus
         {
             get
             {
-                return this.esnModeInitStatus;
+                return this.ensModeInitStatus;
             }
             set
             {
-                this.esnModeInitStatus = value;
+                this.ensModeInitStatus = value;
             }
         }
 
