@@ -338,11 +338,7 @@ namespace FTDApp
                 initSucceeded = false;	// set to true below if init succeeded
                 // The page does not await the startup init task; it only samples the task's
                 // status. If the task is still running, the controls stay disabled for this visit.
-                var initialRunCall = PhoneRuntimeDataSource.FtdServiceInitAppStartTask.Status;
-
-                bool taskComplete = (initialRunCall == System.Threading.Tasks.TaskStatus.RanToCompletion);
-
-                if (taskComplete == true)
+                if (PhoneRuntimeDataSource.FtdServiceInitAppStartTask.Status == TaskStatus.RanToCompletion)
                 {
                     // Any one of the three init flags is enough for initSucceeded. Which features
                     // get enabled is decided flag by flag in SetSettingsViewControlStatus.
@@ -358,7 +354,7 @@ namespace FTDApp
                         // for detected and requested FTD runtime behaviour changes
                         // doesn't check further status about which init was success since there is no
                         // any UX functionalities ongoing to be interrupted.
-                        bool initUxSucceeded = await DefaultFtdDataSource.InitDataSourcesAsync(); // all new pick ups from runtime parameters
+                        await DefaultFtdDataSource.InitDataSourcesAsync(); // all new pick ups from runtime parameters
 
                         // The status is read after InitDataSourcesAsync, so the enable state
                         // reflects the refreshed runtime values.
@@ -588,10 +584,9 @@ namespace FTDApp
                 // through the data source's token.
                 if (PhoneRuntimeDataSource.FtdServiceInitAppStartTask.Status != TaskStatus.RanToCompletion)
                 {
-                    CancellationTokenSource token = DefaultFtdDataSource.FtdServiceInitCancelToken;
                     // cancel timed monitoring process within ftd service init process because task
                     // was not completed yet.
-                    token.Cancel();
+                    DefaultFtdDataSource.FtdServiceInitCancelToken.Cancel();
                 }
             }
             Tracer.Exit("SettingsPage.OnNavigatedFrom()");
@@ -643,7 +638,7 @@ namespace FTDApp
                     {
                         foreach (var bandItem in item.Bands)
                         {
-                            if (selBand == (object)bandItem)  // check if reference is found, otherwise go for next pair of li
+                            if (selBand == bandItem)  // check if reference is found, otherwise go for next pair of li
                             {
                                 // Id is 1-based, so Id n sets bit n - 1. Example: selecting "LTE
                                 // Band 3" gives lteMask |= 1 << 2, which is 4. A UMTS band named

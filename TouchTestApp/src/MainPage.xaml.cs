@@ -41,7 +41,7 @@ namespace TouchTestApp
                 if (App.LocalIP != null)
                 {
                     string ip = App.LocalIP;
-                    txtLocalIP.Text = ip + ":50007";
+                    txtLocalIP.Text = ip + ":" + TouchTestLib.TestOutput.IncomingPort;
 
                     // Just initialize IP address to local ip by default, when no address was saved
                     if (ReadValue("networkAddress", null) == null)
@@ -212,7 +212,7 @@ namespace TouchTestApp
             catch (Exception ex)
             {
                 // Not waited for: the dialog needs this UI thread to complete.
-                var t = new MessageDialog("Error: " + ex.Message, "Network sender startup failed.").ShowAsync().AsTask();
+                new MessageDialog("Error: " + ex.Message, "Network sender startup failed.").ShowAsync();
                 testOutput.SendToNetwork = false;
                 UpdateButtonStates();
                 wifiButton.IsEnabled = true;
@@ -378,8 +378,7 @@ namespace TouchTestApp
             if (fileOpenPickerContinuationEventArgs.Files != null && fileOpenPickerContinuationEventArgs.Files.Count > 0)
             {
                 string fileName = fileOpenPickerContinuationEventArgs.Files[0].Name;
-                string statusMsg = "Loading " + fileName + "..\n";
-                txtOutput.Text += statusMsg;
+                txtOutput.Text += "Loading " + fileName + "..\n";
 
                 try
                 {
@@ -388,12 +387,10 @@ namespace TouchTestApp
                     // loading fails.
                     btnPointerPage.IsEnabled = false;
                     // Copy the image to a location this app can access (if not already there)
-                    var localFolder = ApplicationData.Current;
-
                     var file = await StorageFile.GetFileFromPathAsync(fileOpenPickerContinuationEventArgs.Files[0].Path);
                     // ReplaceExisting means picking a file with the same name again overwrites the
                     // earlier copy.
-                    var outputFile = await localFolder.TemporaryFolder.CreateFileAsync(fileName, CreationCollisionOption.ReplaceExisting);
+                    var outputFile = await ApplicationData.Current.TemporaryFolder.CreateFileAsync(fileName, CreationCollisionOption.ReplaceExisting);
                     await file.CopyAndReplaceAsync(outputFile);
                     // Apply the image to the page
                     App.BackgroundImageFileName = outputFile.Path;

@@ -170,8 +170,8 @@ namespace TouchTestApp
                             Convert.ToInt32(pp.Position.Y),
                             0,
                             pp.PointerId,
-                            (double)(delay.Ticks / 10000.0),
-                            (double)(timestamp.Ticks / 10000.0),
+                            delay.Ticks / 10000.0,
+                            timestamp.Ticks / 10000.0,
                             0, // objectRadiusLong
                             0, // objectRadiusShort
                             0, // objectRotationAngle
