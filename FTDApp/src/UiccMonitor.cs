@@ -69,10 +69,10 @@ namespace FTDApp
                                     DataMonitorStatus = FtdFailReason.RuntimeError;
                                 }
                             }
-                            catch (Exception ex1)
+                            catch (Exception ex)
                             {
                                 Tracer.Print("UiccMonitor: UpdateMonitoringDataAsync() -- Exception happened when calling GetUiccDataAsync");
-                                Tracer.Error(ex1);
+                                Tracer.Error(ex);
                                 ok = false;
                                 DataMonitorStatus = FtdFailReason.RuntimeError;
                             }

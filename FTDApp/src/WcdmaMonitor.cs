@@ -35,9 +35,9 @@ namespace FTDApp
 
                 try
                 {
-                    var FtdRuntime = NetworkDataServiceClient.InstanceInit();
+                    var ftdRuntime = NetworkDataServiceClient.InstanceInit();
 
-                    if (FtdRuntime == null)
+                    if (ftdRuntime == null)
                     {
                         // Cleared on this early return too; a path that left it set would make
                         // every later update fail as busy.
@@ -56,7 +56,7 @@ namespace FTDApp
                     {
                         try
                         {
-                            processingSuccess = await FtdRuntime.GetWcdmaDataAsync();
+                            processingSuccess = await ftdRuntime.GetWcdmaDataAsync();
 
                             if (processingSuccess)
                             {
